@@ -6,6 +6,8 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using System.Windows.Forms;
+using W = NorroTor.NativeMethods;
+using Kb = NorroTor.KeyNames;
 
 namespace NorroTor {
 
