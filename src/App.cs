@@ -34,8 +34,8 @@ class App : Form {
   public readonly CheckBox except = new CheckBox { Text = "以外", AutoSize = true, Margin = new Padding(4, 6, 0, 0) };
   public readonly CheckBox block = new CheckBox { Text = "止める", AutoSize = true, Margin = new Padding(6, 6, 0, 0) };
   Button add = new Button { Text = "＋ 足す", AutoSize = true, Height = 28 };
-  Button upd = new Button { Text = "直す", AutoSize = true, Height = 28 };
-  Button del = new Button { Text = "消す", AutoSize = true, Height = 28 };
+  public readonly Button upd = new Button { Text = "直す", AutoSize = true, Height = 28 };
+  public readonly Button del = new Button { Text = "消す", AutoSize = true, Height = 28 };
   public readonly Label status = new Label { Dock = DockStyle.Bottom, Height = 24, Padding = new Padding(8, 4, 0, 0), ForeColor = Color.DimGray };
   readonly NotifyIcon tray = new NotifyIcon { Text = "ネコキー置きかえ" };
   int learn = 0; // 0:しない 1:おきかえるキーを押してもらう 2:この時おくりだすキーを押してもらう

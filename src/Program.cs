@@ -78,6 +78,50 @@ namespace NorroTor
             ok(f.power.Text.Contains("止めて"), "止める");
             f.Pause(true);
 
+            // 直す: 選んだ決まりのキーを変えて直す（同じ場所に入り、数は変わらない）
+            f.lv.SelectedItems.Clear(); f.lv.Items[0].Selected = true; Application.DoEvents();
+            f.toKeys = new[] { 0x1B };
+            f.upd.PerformClick();
+            ok(f.rules.Count == 6 && f.rules[0].From == 0x14 && f.rules[0].To.SequenceEqual(new[] { 0x1B })
+               && File.ReadAllText(App.Conf).StartsWith("1\t\t00\t0\t14\t1B\n"), "直す: " + f.lv.Items[0].SubItems[1].Text);
+
+            // 消す: 離れた2行（J と L）を消すと、残りだけが保存される
+            f.lv.SelectedItems.Clear(); f.lv.Items[2].Selected = true; f.lv.Items[4].Selected = true;
+            f.del.PerformClick();
+            ok(f.rules.Count == 4 && !f.rules.Any(r => r.From == 0x4A || r.From == 0x4C) && f.rules.Last().App == "chrome"
+               && Logic.Load(File.ReadAllText(App.Conf)).Count == 4, "消す（2件）");
+
+            // 起動の時に読む: 壊れた行は飛ばす
+            File.AppendAllText(App.Conf, "1\tbad\n1\t\tZZ\t0\t41\t42\n");
+            var f2 = new App();
+            ok(f2.rules.Count == 4 && Enumerable.Range(0, 4).All(i => f2.lv.Items[i].SubItems[1].Text == f.lv.Items[i].SubItems[1].Text),
+               "起動の時に保存した決まりを読む（壊れた行は飛ばす）");
+            f2.Close();
+
+            // 置きかえ（f が渡した決まりで）
+            var e = f.engine; e.Paused = false;
+            Func<Out, string> sent = o => string.Join(" ", o.Send.Select(kv => kv.Key.ToString("X2") + (kv.Value ? "↓" : "↑")));
+            var o1 = e.Key(0x1D, true, "notepad.exe"); var o2 = e.Key(0x48, true, "notepad.exe");
+            var o3 = e.Key(0x48, false, "notepad.exe"); var o4 = e.Key(0x1D, false, "notepad.exe");
+            ok(o1.Block && o1.Send.Count == 0 && o2.Block && sent(o2) == "25↓" && sent(o3) == "25↑" && o4.Block && o4.Send.Count == 0,
+               "無変換+H → ←（無変換は待つ）");
+            o1 = e.Key(0x1D, true, ""); o2 = e.Key(0x1D, false, "");
+            ok(o1.Block && o2.Block && sent(o2) == "1D↓ 1D↑", "無変換だけを押して離すと無変換を送る");
+            f.app.Text = "すべてのアプリ"; f.except.Checked = false; f.layer.SelectedIndex = 0;
+            f.fromVk = 0x48; f.fromMods = KeyNames.Ctrl; f.block.Checked = false; f.toKeys = new[] { 0x08 };
+            string added = f.AddRule(null);
+            e.Key(0xA2, true, ""); o1 = e.Key(0x48, true, ""); o2 = e.Key(0x48, false, ""); o3 = e.Key(0xA2, false, "");
+            ok(added == "" && o1.Block && sent(o1) == "A2↑ 08↓" && sent(o2) == "08↑ A2↓" && !o3.Block && e.ModsNow == 0, "Ctrl+H → BackSpace（Ctrl を外して戻す）");
+            o1 = e.Key(0x70, true, "chrome.exe"); o2 = e.Key(0x70, false, "chrome.exe");
+            o3 = e.Key(0x70, true, "notepad.exe"); o4 = e.Key(0x70, false, "notepad.exe");
+            ok(o1.Block && o2.Block && o1.Send.Count + o2.Send.Count == 0 && !o3.Block && !o4.Block && o3.Send.Count + o4.Send.Count == 0,
+               "F1 は chrome だけ止める");
+            e.Paused = true;
+
+            // キーの名前を読み戻す
+            ok(KeyNames.ParseCombo(KeyNames.Combo(new[] { 0xA2, 0xA0, 0x7B })).SequenceEqual(new[] { 0xA2, 0xA0, 0x7B })
+               && KeyNames.Combo(new[] { 0xA2, 0xA0, 0x7B }) == "Ctrl+Shift+F12" && KeyNames.ParseCombo("Ctrl+ほげ") == null, "Ctrl+Shift+F12 を読み戻す");
+
             // メモリと、画面の写真
             Console.WriteLine("メモリ " + Process.GetCurrentProcess().WorkingSet64 / 1048576 + " MB");
             f.lv.SelectedItems.Clear(); f.lv.Items[1].Selected = true;
