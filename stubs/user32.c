@@ -52,11 +52,11 @@ static void *read_input(void *arg) {
     } else if (sscanf(line, "%x %299s", &vk, word) == 2 && (!strcmp(word, "down") || !strcmp(word, "up"))) {
       key(vk, !strcmp(word, "down"), 0, 0);
     } else if (!strncmp(line, "exit", 4)) {
-      break;
+      fflush(stdout);
+      _exit(0);
     }
   }
-  fflush(stdout);
-  _exit(0);
+  return NULL;
 }
 
 intptr_t SetWindowsHookEx(int id, hook_proc proc, intptr_t module, uint32_t thread) {
