@@ -116,8 +116,8 @@ class App : Form {
       else { Unhook(); tray.Visible = false; } };
 
     // If the file is missing, an empty text is loaded. If loading fails, the rules stay as the
-    // empty list.
-    try { var all = Logic.Load(File.Exists(Conf) ? File.ReadAllText(Conf) : ""); rules = all; } catch { }
+    // empty list, the error is shown, and the file is not written over.
+    try { var all = Logic.Load(File.Exists(Conf) ? File.ReadAllText(Conf) : ""); rules = all; } catch (Exception e) { status.Text = "⚠ " + e.Message; unread = true; }
     Refill();
     Pause(Testing);
     // Before sleep, held keys are released so none stay stuck down after resume. The hook is then
@@ -274,10 +274,12 @@ class App : Form {
   }
 
   public static string Conf = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SolsavikTools", "key-remap.txt");
+  // The rules file could not be read at start, so it is kept as it is.
+  bool unread;
   /// <summary>
   /// Save errors are swallowed, so the rules still live in memory until exit.
   /// </summary>
-  public void SaveConf() { try { Directory.CreateDirectory(Path.GetDirectoryName(Conf)); File.WriteAllText(Conf, Logic.Save(rules)); } catch { } }
+  public void SaveConf() { if (unread) return; try { Directory.CreateDirectory(Path.GetDirectoryName(Conf)); File.WriteAllText(Conf, Logic.Save(rules)); } catch { } }
 
   const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
   static bool StartupOn() { try { using (var k = Registry.CurrentUser.OpenSubKey(RunKey)) return k != null && k.GetValue("NorroTorRemap") != null; } catch { return false; } }

@@ -15,6 +15,8 @@ namespace NorroTor
         private readonly Dictionary<int, Rule> active = new Dictionary<int, Rule>();
         // 修飾キーを外した印（つじつまを合わせて戻す）: 修飾の印 → 外したキー
         private readonly Dictionary<int, int> released = new Dictionary<int, int>();
+        // 修飾の印 → 押している修飾キー（左か右か）
+        private readonly Dictionary<int, int> modKey = new Dictionary<int, int>();
         private int mods;                 // 修飾キーで押しているもの（KeyNames.Ctrl|...）
         private int layerHeld;            // 押しながらにするキー（押している間だけ）
         private bool layerUsed;           // 押しながらにした後で別のキーを押した（単独でない）
@@ -27,6 +29,7 @@ namespace NorroTor
             // (code, down).
             var o = new Out();
             int me = KeyNames.ModOf(vk);
+            if (down && me != 0) modKey[me] = vk;
             Rule r;
 
             // The key-up uses the rule chosen at key-down, even if rules, app or modifiers changed
@@ -96,7 +99,8 @@ namespace NorroTor
                     for (int m = 1; m <= 8; m <<= 1)
                         if ((r2.Mods & m) != 0 && !r2.To.Any(k2 => KeyNames.ModOf(k2) == m))
                         {
-                            int mv = KeyNames.ModVk(m);
+                            int mv;
+                            if (!modKey.TryGetValue(m, out mv)) mv = KeyNames.ModVk(m);
                             o.Send.Add(new KeyValuePair<int, bool>(mv, false));
                             released[m] = mv;
                         }

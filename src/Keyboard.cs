@@ -164,8 +164,9 @@ namespace NorroTor
             foreach (string part in s.Split('+'))
             {
                 string p = part.Trim();
-                // An empty part between pluses becomes key 187, which Name shows as ";".
-                if (p.Length == 0) { list.Add(187); continue; }   // + そのもの
+                // An empty part between pluses becomes key 187, which Name shows as ";". The two
+                // empty parts that a written plus key leaves give it once.
+                if (p.Length == 0) { if (list.Count == 0 || list[list.Count - 1] != 187) list.Add(187); continue; }   // + そのもの
                 int v = p.Equals("Ctrl", StringComparison.OrdinalIgnoreCase) ? 162
                       : p.Equals("Shift", StringComparison.OrdinalIgnoreCase) ? 160
                       : p.Equals("Alt", StringComparison.OrdinalIgnoreCase) ? 164

@@ -97,6 +97,11 @@ namespace NorroTor
             ok(f2.rules.Count == 4 && Enumerable.Range(0, 4).All(i => f2.lv.Items[i].SubItems[1].Text == f.lv.Items[i].SubItems[1].Text),
                "起動の時に保存した決まりを読む（壊れた行は飛ばす）");
             f2.Close();
+            // 読めない時は、次に直しても保存した決まりを上書きしない
+            using (new FileStream(App.Conf, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) f2 = new App();
+            f2.preset.SelectedIndex = 1;
+            ok(f2.rules.Count == 1 && Logic.Load(File.ReadAllText(App.Conf)).Count == 4, "読めなかった決まりを上書きしない");
+            f2.Close();
 
             // 置きかえ（f が渡した決まりで）
             var e = f.engine; e.Paused = false;
@@ -112,6 +117,8 @@ namespace NorroTor
             string added = f.AddRule(null);
             e.Key(0xA2, true, ""); o1 = e.Key(0x48, true, ""); o2 = e.Key(0x48, false, ""); o3 = e.Key(0xA2, false, "");
             ok(added == "" && o1.Block && sent(o1) == "A2↑ 08↓" && sent(o2) == "08↑ A2↓" && !o3.Block && e.ModsNow == 0, "Ctrl+H → BackSpace（Ctrl を外して戻す）");
+            e.Key(0xA3, true, ""); o1 = e.Key(0x48, true, ""); o2 = e.Key(0x48, false, ""); o3 = e.Key(0xA3, false, "");
+            ok(sent(o1) == "A3↑ 08↓" && sent(o2) == "08↑ A3↓" && !o3.Block && e.ModsNow == 0, "右 Ctrl+H → BackSpace（右 Ctrl を外して戻す）");
             o1 = e.Key(0x70, true, "chrome.exe"); o2 = e.Key(0x70, false, "chrome.exe");
             o3 = e.Key(0x70, true, "notepad.exe"); o4 = e.Key(0x70, false, "notepad.exe");
             ok(o1.Block && o2.Block && o1.Send.Count + o2.Send.Count == 0 && !o3.Block && !o4.Block && o3.Send.Count + o4.Send.Count == 0,

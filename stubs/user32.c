@@ -62,8 +62,8 @@ static void *read_input(void *arg) {
 intptr_t SetWindowsHookEx(int id, hook_proc proc, intptr_t module, uint32_t thread) {
   static pthread_t reader;
   (void)id; (void)module; (void)thread;
-  if (!reader) pthread_create(&reader, NULL, read_input, NULL);
   hook = proc;
+  if (!reader) pthread_create(&reader, NULL, read_input, NULL);
   return 1;
 }
 int UnhookWindowsHookEx(intptr_t h) { (void)h; hook = NULL; return 1; }
