@@ -1,15 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
 
 namespace NorroTor
 {
     // 1つの決まり: このキー（と押しているキー）を、別のキーに置きかえる。
     public class Rule
     {
-        /// <summary>
-        /// (none)
-        /// </summary>
         public bool On = true;
         public string App = "";        // 空=すべてのアプリ。"excel" / "!excel"
         public int Layer;              // 押しながらにするキー。0=なし
@@ -142,13 +138,13 @@ namespace NorroTor
         public static string Combo(int[] keys)
         {
             if (keys == null || keys.Length == 0) return "（止める）";
-            return string.Join("+", Enum_Select(keys));
+            return string.Join("+", ComboNames(keys));
         }
         /// <summary>
         /// Modifiers show by their flag name, so left and right Shift both read "Shift". Only 92
         /// keeps its own name. ParseCombo reads those names back as the left-hand keys.
         /// </summary>
-        private static IEnumerable<string> Enum_Select(int[] keys)
+        private static IEnumerable<string> ComboNames(int[] keys)
         {
             foreach (int k in keys)
                 yield return ModOf(k) != 0 && k != 92 ? ModsText(ModOf(k)) : Name(k);
