@@ -285,7 +285,7 @@ class App : Form {
   static bool StartupOn() { try { using (var k = Registry.CurrentUser.OpenSubKey(RunKey)) return k != null && k.GetValue("NorroTorRemap") != null; } catch { return false; } }
   void SetStartup(bool on) { if (Testing) return; try { using (var k = Registry.CurrentUser.CreateSubKey(RunKey)) { if (on) k.SetValue("NorroTorRemap", "\"" + Application.ExecutablePath + "\" --tray"); else k.DeleteValue("NorroTorRemap", false); } } catch (Exception e) { status.Text = "⚠ " + e.Message; } }
 
-  static readonly int[] Layers = { 0, 0x1D, 0x1C, 0x14, 0xF0, 0x20 };
+  static readonly int[] Layers = { 0, Kb.VK_NONCONVERT, Kb.VK_CONVERT, Kb.VK_CAPITAL, Kb.VK_OEM_ATTN, 0x20 };
 
   [STAThread]
   static int Main(string[] args) {

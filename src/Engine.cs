@@ -96,7 +96,7 @@ namespace NorroTor
                     o.Block = true;
                     active[vk] = r2;
                     // 決まりの修飾キーのうち、送るキーに無い物はいったん離す
-                    for (int m = 1; m <= 8; m <<= 1)
+                    for (int m = KeyNames.Ctrl; m <= KeyNames.Win; m <<= 1)
                         if ((r2.Mods & m) != 0 && !r2.To.Any(k2 => KeyNames.ModOf(k2) == m))
                         {
                             int mv;
