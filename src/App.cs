@@ -117,7 +117,7 @@ class App : Form {
 
     // If the file is missing, an empty text is loaded. If loading fails, the rules stay as the
     // empty list, the error is shown, and the file is not written over.
-    try { var all = Logic.Load(File.Exists(Conf) ? File.ReadAllText(Conf) : ""); rules = all; } catch (Exception e) { status.Text = "⚠ " + e.Message; unread = true; }
+    try { rules = Logic.Load(File.Exists(Conf) ? File.ReadAllText(Conf) : ""); } catch (Exception e) { status.Text = "⚠ " + e.Message; unread = true; }
     Refill();
     Pause(Testing);
     // Before sleep, held keys are released so none stay stuck down after resume. The hook is then
@@ -206,7 +206,7 @@ class App : Form {
     if (!down && learnTo.Count > 0) {
       // Modifiers are sorted ahead of other keys, keeping press order inside each group. Example:
       // pressed A then Shift gives Shift, A.
-      var k = learnTo.OrderBy(z => Kb.ModOf(z) == 0 ? 1 : 0).ToArray(); toKeys = k; string t = Kb.Combo(k); learnTo.Clear();
+      toKeys = learnTo.OrderBy(z => Kb.ModOf(z) == 0 ? 1 : 0).ToArray(); string t = Kb.Combo(toKeys); learnTo.Clear();
       BeginInvoke(new Action(() => { toBox.Text = t; block.Checked = false; learn = 0; add.Focus(); }));
     }
     return true;
